@@ -1,0 +1,8 @@
+namespace AlreTro
+{
+    public enum SymbolType
+    {
+        Mdb,
+        Pdb
+    }
+}
