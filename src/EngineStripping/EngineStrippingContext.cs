@@ -26,6 +26,8 @@ namespace AlreTro.EngineStripping
             _initialized = true;
         }
 
+        public bool IsInitialized => _initialized;
+
         public bool ShouldRegisterRequiredByNativeMarking
         {
             get

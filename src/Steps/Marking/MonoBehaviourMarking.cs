@@ -63,7 +63,7 @@ namespace AlreTro.Steps.Marking
 
         private bool IsMethodNeeded(MethodDefinition method)
         {
-            if (Context.UnityRootStrategy == UnityRootStrategy.KeepAll)
+            if (Context.UnityRootStrategy == UnityRootResolutionStrategy.UltraConservative)
                 return true;
 
             if (method.NoOrEmptyBody())

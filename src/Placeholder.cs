@@ -1,0 +1,7 @@
+namespace AlreTro.Modification.Extensions
+{
+}
+
+namespace AlreTro.Steps.Modification
+{
+}
