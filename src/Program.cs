@@ -99,6 +99,7 @@ namespace AlreTro
             pipeline.AppendStep(new ResolveFromPreserveAttribute());
             pipeline.AppendStep(new UnityMarkStep());
             pipeline.AppendStep(new AddUnresolvedStubsStep());
+            pipeline.AppendStep(new Modification.ModificationPass());
             if (!LinkerOptions.NoSweep)
                 pipeline.AppendStep(new SweepStep(!LinkerOptions.DoNotDeleteAssemblies, !LinkerOptions.DisableKeepFacades));
             pipeline.AppendStep(new OutputStep(LinkerOptions.LinkSymbols, !LinkerOptions.DisableRegenGuid));

@@ -107,7 +107,7 @@ namespace AlreTro.Steps.Modification
 					return true;
 			}
 
-			if (returnTypeDef.IsEnum())
+			if (returnTypeDef.IsEnum)
 			{
 				if (!instructions[0].IsLdcIntAny())
 					return false;

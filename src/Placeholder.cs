@@ -1,7 +1,0 @@
-namespace AlreTro.Modification.Extensions
-{
-}
-
-namespace AlreTro.Steps.Modification
-{
-}
