@@ -29,7 +29,7 @@ namespace AlreTro.Modification.ExceptionHandlers
             TryRange = tryRange;
             EntireRange = entireRange;
             _handlers = handlers;
-            _endsEnclosingTry = allHandlers.Any(h => h.TryEnd == entireRange.End.Next && h.TryStart != tryRange.Start);
+            _endsEnclosingTry = allHandlers.Any(h => h.TryEnd == entireRange.End.Next);
         }
 
         public InstructionRange TryRange { get; }

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using Mono.Linker;
+using AlreTro.Logging;
+using AlreTro.Modification;
+using Xunit;
+
+namespace AlreTro.Tests
+{
+    public class ModificationTests
+    {
+        private static readonly OpCode[] Codes = typeof(OpCodes).GetFields().Select(f => (OpCode)f.GetValue(null)).ToArray();
+
+        // Sets a body from "opcode operand ... | catch tryStart handlerStart handlerEnd | ...": branch
+        // operands are instruction indexes (@n), locals int32 slots, fields and methods names in the module.
+        private static void Body(MethodDefinition method, string il)
+        {
+            var body = method.Body;
+            var parts = il.Split('|');
+            body.Instructions.Clear();
+            body.ExceptionHandlers.Clear();
+            var tokens = parts[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            for (var t = 0; t < tokens.Length; t++)
+            {
+                var ins = Instruction.Create(OpCodes.Nop);
+                ins.OpCode = Codes.Single(c => c.Name == tokens[t]);
+                ins.Operand = ins.OpCode.OperandType == OperandType.InlineNone ? null : tokens[++t];
+                body.Instructions.Add(ins);
+            }
+            var all = body.Instructions;
+            var module = method.Module;
+            foreach (var ins in all.Where(i => i.Operand is string && i.OpCode.Code != Code.Ldstr))
+            {
+                var text = (string)ins.Operand;
+                ins.Operand = ins.OpCode.OperandType switch
+                {
+                    OperandType.InlineI => int.Parse(text),
+                    OperandType.ShortInlineI => sbyte.Parse(text),
+                    OperandType.InlineI8 => long.Parse(text),
+                    OperandType.InlineBrTarget or OperandType.ShortInlineBrTarget => all[int.Parse(text.Substring(1))],
+                    OperandType.InlineVar or OperandType.ShortInlineVar => Local(body, int.Parse(text)),
+                    OperandType.InlineField => module.GetTypes().SelectMany(x => x.Fields).Single(f => f.Name == text),
+                    _ => module.GetTypes().SelectMany(x => x.Methods).Single(m => m.Name == text),
+                };
+            }
+            foreach (var handler in parts.Skip(1).Select(p => p.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
+            {
+                var at = handler.Skip(1).Select(int.Parse).Select(i => i < all.Count ? all[i] : null).ToArray();
+                var type = Enum.Parse<ExceptionHandlerType>(handler[0], true);
+                body.ExceptionHandlers.Add(new ExceptionHandler(type) { TryStart = at[0], TryEnd = at[1], HandlerStart = at[1], HandlerEnd = at[2], CatchType = type == ExceptionHandlerType.Catch ? module.TypeSystem.Object : null });
+            }
+        }
+
+        private static VariableDefinition Local(MethodBody body, int index)
+        {
+            while (body.Variables.Count <= index)
+                body.Variables.Add(new VariableDefinition(body.Method.Module.TypeSystem.Int32));
+            return body.Variables[index];
+        }
+
+        // Compiles source, sets the given bodies of class C and links it with the options.
+        private static string Link(string source, string options, params (string Method, string Il)[] bodies)
+        {
+            var dir = TestBuilder.TempDirectory();
+            var app = TestBuilder.Compile(dir, "App", source);
+            using (var assembly = AssemblyDefinition.ReadAssembly(app, new ReaderParameters { ReadWrite = true }))
+            {
+                foreach (var (name, il) in bodies)
+                    Body(assembly.MainModule.GetType("C").Methods.Single(m => m.Name == name), il);
+                assembly.Write();
+            }
+            var output = Path.Combine(dir, "out");
+            Directory.CreateDirectory(output);
+            // TODO: TestBuilder.Link once the marker works
+            foreach (var f in typeof(LinkerOptions).GetFields().Where(f => f.Name.StartsWith("Enable") && f.FieldType != typeof(bool)))
+                f.SetValue(null, null);
+            LinkerOptions.SkipModificationExceptions = LinkerOptions.AllowVisibilityChanges = false;
+            LinkerOptions.Dotnetruntime = DotnetRuntime.Undefined;
+            LinkerOptions.UserAction = AssemblyAction.Link;
+            foreach (var option in options.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = option.TrimStart('-').Split('=');
+                var field = typeof(LinkerOptions).GetFields().Single(f => f.Name.ToLower() == parts[0].Replace("-", ""));
+                if (field.FieldType == typeof(bool))
+                    field.SetValue(null, true);
+                else if (field.FieldType.IsEnum)
+                    field.SetValue(null, Enum.Parse(field.FieldType, parts[1], true));
+                else
+                {
+                    var list = (List<Feature>)field.GetValue(null) ?? new List<Feature>();
+                    list.Add(Enum.Parse<Feature>(parts[1]));
+                    field.SetValue(null, list);
+                }
+            }
+            var resolver = new CachingAssemblyResolver();
+            resolver.AddSearchDirectory(dir);
+            resolver.AddSearchDirectory(TestBuilder.RuntimeDirectory);
+            var context = new UnityLinkContext(resolver) { CoreAction = LinkerOptions.CoreAction, UserAction = LinkerOptions.UserAction, Logger = new ConsoleLogger() };
+            var linked = context.Resolve(app);
+            foreach (var method in linked.MainModule.GetTypes().SelectMany(t => t.Methods))
+                context.Annotations.Mark(method);
+            new ModificationPass().Process(context);
+            linked.Write(Path.Combine(output, "App.dll"));
+            File.Copy(Path.ChangeExtension(app, ".runtimeconfig.json"), Path.Combine(output, "App.runtimeconfig.json"));
+            return Path.Combine(output, "App.dll");
+        }
+
+        private static MethodBody Method(string path, string name) => TestBuilder.Type(path, "C").Methods.Single(m => m.Name == name).Body;
+
+        private static string Il(string path, string name) => string.Join(" ", Method(path, name).Instructions.Select(i => i.OpCode.Name));
+
+        private const string Program = "public static class C { static int G() => 1; static int F() => 0; static void Main() { System.Console.Write(F()); } }";
+
+        [Theory]
+        [InlineData("ldc.i4.3 ldc.i4.5 clt", "1")]
+        [InlineData("ldc.i4.m1 ldc.i4.1 clt", "1")]
+        [InlineData("ldc.i4.m1 ldc.i4.1 clt.un", "0")]
+        [InlineData("ldc.i4.m1 ldc.i4.1 cgt", "0")]
+        [InlineData("ldc.i4.m1 ldc.i4.1 cgt.un", "1")]
+        [InlineData("ldc.i4.s 7 ldc.i4 7 ceq", "1")]
+        [InlineData("ldc.i8 -1 ldc.i8 1 cgt.un", "1")]
+        [InlineData("ldc.i4.3 dup clt", "0")]
+        public void ConstantCompareReduction(string il, string expected)
+        {
+            var output = Link(Program, "--enable-feature=ConstantCompareReduction", ("F", il + " ret"));
+            Assert.Equal($"ldc.i4.{expected} ret", Il(output, "F"));
+            Assert.Equal(expected, TestBuilder.Run(output));
+        }
+
+        [Fact]
+        public void ComparisonIsNotFoldedWhenABranchLandsAmongItsOperands()
+        {
+            var il = "ldc.i4.7 ldc.i4.1 brtrue @5 pop ldc.i4.3 ldc.i4.5 clt ret";
+            var output = Link(Program, "--enable-feature=ConstantCompareReduction", ("F", il));
+            Assert.Equal(il.Replace(" @5", ""), Il(output, "F"));
+            Assert.Equal("0", TestBuilder.Run(output));
+        }
+
+        [Fact]
+        public void CleanupEmptyBranches()
+        {
+            var output = Link(Program, "--enable-feature=CleanupEmptyBranches",
+                ("F", "ldc.i4.0 brtrue @3 nop br @4 ldc.i4.1 brtrue @6 ldc.i4.2 dup beq @9 leave @10 leave @13 pop leave @13 ldc.i4.7 ret | catch 0 11 13"));
+            Assert.Equal("ldc.i4.0 brtrue.s nop ldc.i4.1 pop leave.s leave.s pop leave.s ldc.i4.7 ret", Il(output, "F"));
+            var body = Method(output, "F");
+            Assert.Same(body.Instructions[3], body.Instructions[1].Operand);
+            Assert.Equal("7", TestBuilder.Run(output));
+        }
+
+        [Fact]
+        public void CleanupStrandedUnusedStores()
+        {
+            var output = Link(Program, "--enable-feature=CleanupStrandedUnusedStores",
+                ("F", "ldc.i4.5 stloc 0 call G stloc 1 ldc.i4.1 ldc.i4.0 brtrue @7 ldc.i4.2 add stloc 2 ldc.i4.7 ret"));
+            Assert.Equal("call stloc.1 ldc.i4.1 ldc.i4.0 brtrue.s ldc.i4.2 add pop ldc.i4.7 ret", Il(output, "F"));
+            Assert.Equal("7", TestBuilder.Run(output));
+        }
+
+        [Fact]
+        public void StoreRemovalMovesTheTryStart()
+        {
+            var output = Link(Program, "--enable-feature=CleanupStrandedUnusedStores", ("F", "ldc.i4.5 stloc 0 leave @5 pop leave @5 ldc.i4.7 ret | catch 0 3 5"));
+            Assert.Equal("leave.s pop leave.s ldc.i4.7 ret", Il(output, "F"));
+            var body = Method(output, "F");
+            Assert.Same(body.Instructions[0], body.ExceptionHandlers.Single().TryStart);
+            Assert.Equal("7", TestBuilder.Run(output));
+        }
+
+        [Fact]
+        public void CleanupUnusedLocals()
+        {
+            var output = Link(Program, "--enable-feature=CleanupUnusedLocals", ("F", "ldc.i4.7 stloc 2 ldloc 2 ret"));
+            Assert.Equal("ldc.i4.7 stloc.0 ldloc.0 ret", Il(output, "F"));
+            Assert.Single(Method(output, "F").Variables);
+            Assert.Equal("7", TestBuilder.Run(output));
+        }
+
+        [Theory]
+        [InlineData("nop leave @4 pop leave @4 ldc.i4.7 ret | catch 0 2 4", "ldc.i4.7 ret")]
+        [InlineData("nop ldc.i4.1 brtrue @4 leave @7 leave @6 endfinally nop ldc.i4.7 ret | finally 1 5 6", "ldc.i4.1 brtrue.s br.s ldc.i4.7 ret")]
+        [InlineData("leave @5 pop leave @5 pop leave @5 ldc.i4.7 ret | catch 0 1 3 | catch 0 3 5", "leave.s leave.s pop leave.s ldc.i4.7 ret")]
+        public void EmptyScopeRemoval(string il, string expected)
+        {
+            var output = Link(Program, "--enable-feature=EmptyScopeRemoval", ("F", il));
+            Assert.Equal(expected, Il(output, "F"));
+            Assert.Equal("7", TestBuilder.Run(output));
+        }
+    }
+}
