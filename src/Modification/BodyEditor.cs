@@ -79,6 +79,8 @@ namespace AlreTro.Modification
                 return PassResult.NoneAvailable;
 
             var body = _inspector.Body;
+            if (_madePublic.Any(f => !_inspector.Pass.IsLinked(f.Module.Assembly)))
+                throw new AbortedEditException("A field of an assembly that is not linked cannot be made public");
             var old = body.Instructions.ToArray();
             var saved = old.Select(i => (i.OpCode, i.Operand)).ToArray();
             var list = new List<Instruction>();

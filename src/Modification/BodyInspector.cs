@@ -16,15 +16,17 @@ namespace AlreTro.Modification
         private CallEvaluator _callEvaluator;
         private BranchEvaluator _branchEvaluator;
 
-        public BodyInspector(MethodBody body)
+        public BodyInspector(MethodBody body, ModificationPass pass)
         {
             Body = body;
+            Pass = pass;
         }
 
         public MethodBody Body { get; }
+        internal ModificationPass Pass { get; }
         public BodyScan Scan => _scan ??= new BodyScan(Body);
         public StackEvaluator StackEvaluator => _stackEvaluator ??= new StackEvaluator(this);
-        public CallEvaluator CallEvaluator => _callEvaluator ??= new CallEvaluator(Body);
+        public CallEvaluator CallEvaluator => _callEvaluator ??= new CallEvaluator(Body, Pass);
         public BranchEvaluator BranchEvaluator => _branchEvaluator ??= new BranchEvaluator(Body, Scan);
         public StaticConstructorAnalyzer StaticConstructorAnalyzer => new StaticConstructorAnalyzer(Body.Method);
         public SideEffectEvaluator SideEffectEvaluator => new SideEffectEvaluator();

@@ -9,13 +9,15 @@ namespace AlreTro.Modification
     public class CallEvaluator
     {
         private readonly MethodBody _body;
+        private readonly IModificationPass _pass;
 
-        public CallEvaluator(MethodBody body)
+        public CallEvaluator(MethodBody body, IModificationPass pass)
         {
             _body = body;
+            _pass = pass;
         }
 
-        // A callvirt is knowable only when nothing can override its target.
+        // Calls to methods the pass may simplify too; a callvirt only when nothing can override its target.
         public IEnumerable<KnowableCallInstruction> AllNonEmptyKnowableCallsToOtherMethods()
         {
             foreach (var ins in _body.Instructions)
@@ -23,7 +25,7 @@ namespace AlreTro.Modification
                 if (ins.OpCode.Code != Code.Call && ins.OpCode.Code != Code.Callvirt)
                     continue;
                 var known = ((MethodReference)ins.Operand).Resolve();
-                if (known != null && known != _body.Method && known.HasBody && known.Body.Instructions.Count > 0
+                if (known != null && known != _body.Method && _pass.IsLinkableMethod(known) && known.Body.Instructions.Count > 0
                     && (ins.OpCode.Code == Code.Call || !known.IsVirtual || known.IsFinal || known.DeclaringType.IsSealed))
                     yield return new KnowableCallInstruction(ins, known);
             }

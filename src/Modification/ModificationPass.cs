@@ -31,7 +31,7 @@ namespace AlreTro.Modification
         public void Process(LinkContext context)
         {
             _context = context;
-            var methods = context.GetAssemblies().Where(a => context.Annotations.GetAction(a) == AssemblyAction.Link)
+            var methods = context.GetAssemblies().Where(IsLinked)
                 .SelectMany(a => a.Modules).SelectMany(m => m.GetTypes()).SelectMany(t => t.Methods).ToArray();
             foreach (var step in _steps)
             {
@@ -83,8 +83,12 @@ namespace AlreTro.Modification
 
         public bool IsLinkableMethod(MethodDefinition method)
         {
-            var assembly = method.Module.Assembly;
-            return method.HasBody && _context.Annotations.IsMarked(method) && _context.Annotations.GetAction(assembly) == AssemblyAction.Link && IsEnabled(assembly, _step.AssociatedFeature);
+            return method.HasBody && _context.Annotations.IsMarked(method) && IsLinked(method.Module.Assembly) && IsEnabled(method.Module.Assembly, _step.AssociatedFeature);
+        }
+
+        internal bool IsLinked(AssemblyDefinition assembly)
+        {
+            return _context.Annotations.GetAction(assembly) == AssemblyAction.Link;
         }
 
         private static bool IsEnabled(AssemblyDefinition assembly, Feature feature)

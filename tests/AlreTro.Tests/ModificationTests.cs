@@ -73,6 +73,12 @@ namespace AlreTro.Tests
                     Body(assembly.MainModule.GetType("C").Methods.Single(m => m.Name == name), il);
                 assembly.Write();
             }
+            return LinkFile(app, options);
+        }
+
+        private static string LinkFile(string app, string options)
+        {
+            var dir = Path.GetDirectoryName(app);
             var output = Path.Combine(dir, "out");
             Directory.CreateDirectory(output);
             // TODO: TestBuilder.Link once the marker works
@@ -188,6 +194,62 @@ namespace AlreTro.Tests
             var output = Link(Program, "--enable-feature=EmptyScopeRemoval", ("F", il));
             Assert.Equal(expected, Il(output, "F"));
             Assert.Equal("7", TestBuilder.Run(output));
+        }
+
+        private static string Calls(string path, string name) => string.Join(" ", Method(path, name).Instructions.Select(i => i.Operand).OfType<MethodReference>().Where(m => m.DeclaringType.Namespace == "").Select(m => m.Name));
+
+        [Fact]
+        public void InlineDeterminableCalls()
+        {
+            var output = Link(@"public enum E { A, B }
+public static class K { static K() { System.Console.Write(""k""); } public static int Seven() => 7; }
+public static class C {
+    static void Main() { System.Console.Write(Twice() + S() + B() + T() + K.Seven() + Add(1)); }
+    static int Three() => 3; static string S() => ""s""; static E B() => E.B; static bool T() => true; static int Twice() => Three(); static int Add(int a) => 5;
+}", "--enable-feature=Inlining");
+            Assert.Equal("Seven", Calls(output, "Main"));
+            Assert.Equal("k3sBTrue75", TestBuilder.Run(output));
+        }
+
+        private const string Getters = @"public class Box<T> { T _v; public Box(T v) { _v = v; } public T V => _v; }
+public class C {
+    static int _s = 4; int _i = 5;
+    static int S => _s; int I => _i; static int Get(C c) => c._i;
+    static void Main() { var c = new C(); System.Console.Write(S + c.I + Get(c) + new Box<int>(3).V); }
+}";
+
+        [Theory]
+        [InlineData("", ".ctor .ctor get_V", false)]
+        [InlineData("--allow-visibility-changes", ".ctor .ctor", true)]
+        [InlineData("--dotnetruntime=il2cpp", ".ctor .ctor", false)]
+        public void InlineGetters(string options, string calls, bool madePublic)
+        {
+            var output = Link(Getters, "--enable-feature=InlineGetters " + options);
+            Assert.Equal(calls, Calls(output, "Main"));
+            Assert.Equal(madePublic, TestBuilder.Type(output, "Box`1").Fields.Single().IsPublic);
+            if (!options.Contains("il2cpp"))
+                Assert.Equal("17", TestBuilder.Run(output));
+        }
+
+        [Fact]
+        public void AbortedEditLeavesTheBodyAsItWas()
+        {
+            var output = Link("public class C { int _i = 7; static int Get(C c, int unused) => c._i; static void Main() { System.Console.Write(Get(new C(), 0)); } }", "--enable-feature=InlineGetters");
+            Assert.Equal(".ctor Get", Calls(output, "Main"));
+            Assert.Equal("7", TestBuilder.Run(output));
+        }
+
+        [Theory]
+        [InlineData("", false)]
+        [InlineData("--skip-modification-exceptions", true)]
+        public void ModificationExceptions(string options, bool linked)
+        {
+            var dir = TestBuilder.TempDirectory();
+            var lib = TestBuilder.Compile(dir, "Lib", "public static class L { public static int Seven() => 7; }");
+            var app = TestBuilder.Compile(dir, "App", "public static class C { static void Main() { System.Console.Write(L.Seven()); } }", lib);
+            File.Delete(lib);
+            var e = Record.Exception(() => LinkFile(app, "--enable-feature=Inlining " + options));
+            Assert.Equal(linked, e == null);
         }
     }
 }

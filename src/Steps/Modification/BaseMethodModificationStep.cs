@@ -15,10 +15,10 @@ namespace AlreTro.Steps.Modification
 
 		protected IBodyInspector Inspector => _inspector;
 
-		internal PassResult Run(MethodDefinition method, IModificationPass pass)
+		internal PassResult Run(MethodDefinition method, ModificationPass pass)
 		{
 			_pass = pass;
-			_inspector = new BodyInspector(method.Body);
+			_inspector = new BodyInspector(method.Body, pass);
 			return Process(method);
 		}
 
