@@ -14,6 +14,14 @@ namespace AlreTro.Steps.Resolution
 
         public void Process(LinkContext context)
         {
+            var unityContext = (UnityLinkContext)context;
+            foreach (var type in context.Resolve(_path).MainModule.GetTypes())
+            {
+                if (unityContext.UnityRootStrategy == UnityRootResolutionStrategy.UltraConservative)
+                    ResolveFromAssemblyStep.MarkTypeWithMembers(context.Annotations, type);
+                else if (MonoBehaviorUtilities.IsMonoBehaviourOrScriptableObject(unityContext, type))
+                    context.Annotations.Mark(type);
+            }
         }
     }
 }
