@@ -1,5 +1,8 @@
+using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using Mono.Cecil;
 using Xunit;
 using static AlreTro.Tests.TestBuilder;
 
@@ -13,22 +16,120 @@ public class NotUsed { public void M() {} }
 public class PublicApi { public void Pub() {} protected void Fam() {} internal void Intern() {} private void Priv() {} }
 internal class Hidden {}";
 
+        const string RulesSource = @"
+using System;
+using System.Runtime.InteropServices;
+[assembly: UnityEngine.UnityEngineModuleAssembly]
+[assembly: Lib.Unused]
+namespace UnityEngine.Scripting { public class PreserveAttribute : Attribute {} }
+namespace Unity.IL2CPP.CompilerServices { public class Il2CppSetOptionAttribute : Attribute {} }
+namespace UnityEngine { public class UnityEngineModuleAssembly : Attribute {} public class Native { IntPtr m_Ptr; int m_Other; public static void Touch() {} } }
+namespace Lib
+{
+    public class UnusedAttribute : Attribute {}
+    public class UsedAttribute : Attribute { public UsedAttribute(Type t) {} }
+    public class MonoPInvokeCallbackAttribute : Attribute {}
+    public class TypeArg {}
+    [UnityEngine.Scripting.Preserve] public class Kept {}
+    public class Members { [UnityEngine.Scripting.Preserve] public void KeptMember() {} public void Dropped() {} }
+    public class Base { public virtual void V() {} }
+    public class Derived : Base { public override void V() {} public void NotCalled() {} }
+    public struct Point { public int X, Y; }
+    public class Item {}
+    [ComImport, Guid(""00000000-0000-0000-0000-000000000001"")] public interface IComThing { void A(); void B(); }
+    public class ComImpl : IComThing { void IComThing.A() {} void IComThing.B() {} }
+    public class Api
+    {
+        [ContextStatic] static int s_Counter;
+        [Used(typeof(TypeArg)), Unused, MonoPInvokeCallback, Unity.IL2CPP.CompilerServices.Il2CppSetOption]
+        public static object Run(int i) { Point p = default; s_Counter = (sbyte)i; new UsedAttribute(null); new ComImpl(); return new object[] { p, new System.Collections.Generic.List<Item>(), new Derived() }; }
+    }
+}
+class App { static void Main() { Lib.Api.Run(1); UnityEngine.Native.Touch(); } }";
+
+        static string Build(out string lib, out string app)
+        {
+            var dir = TempDirectory();
+            lib = Compile(dir, "Lib", LibSource);
+            app = Compile(dir, "App", "class App { static void Main() { System.Console.WriteLine(Used.Hello()); } }", lib);
+            return dir;
+        }
+
+        static (int ExitCode, string Output) LinkTo(string output, params string[] args)
+        {
+            return Link(args.Concat(new[] { "-d", RuntimeDirectory, "-o", output }).ToArray());
+        }
+
+        static string[] Names(TypeDefinition type) => type.Methods.Select(m => m.Name).Concat(type.Fields.Select(f => f.Name)).OrderBy(n => n, StringComparer.Ordinal).ToArray();
+
+        static string[] Attributes(ICustomAttributeProvider provider) => provider.CustomAttributes.Select(a => a.AttributeType.Name).OrderBy(n => n, StringComparer.Ordinal).ToArray();
+
         [Fact]
         public void LinksAppAndRemovesWhatLibDoesNotNeed()
         {
-            var dir = TempDirectory();
-            var lib = Compile(dir, "Lib", LibSource);
-            var app = Compile(dir, "App", "class App { static void Main() { System.Console.WriteLine(Used.Hello()); } }", lib);
+            var dir = Build(out _, out var app);
             var output = Path.Combine(dir, "out");
-
-            var result = Link("-a", app, "-d", RuntimeDirectory, "-o", output);
+            var result = LinkTo(output, "-a", app);
 
             Assert.True(result.ExitCode == 0, result.Output);
             var linkedLib = Read(Path.Combine(output, "Lib.dll")).MainModule;
             Assert.Equal(new[] { "<Module>", "Used" }, linkedLib.Types.Select(t => t.Name).OrderBy(n => n));
-            Assert.Equal(new[] { "Hello", "Helper" }, linkedLib.GetType("Used").Methods.Select(m => m.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Hello", "Helper" }, Names(linkedLib.GetType("Used")));
             File.Copy(Path.ChangeExtension(app, ".runtimeconfig.json"), Path.Combine(output, "App.runtimeconfig.json"));
             Assert.Equal("hello lib", Run(Path.Combine(output, "App.dll")).Trim());
+        }
+
+        [Fact]
+        public void PublicRootsKeepPublicAndFamilyMembers()
+        {
+            var dir = Build(out var lib, out _);
+            var output = Path.Combine(dir, "out");
+            Assert.Equal(0, LinkTo(output, "-r", lib).ExitCode);
+            var linked = Read(Path.Combine(output, "Lib.dll")).MainModule;
+            Assert.Equal(new[] { ".ctor", "Fam", "Pub" }, Names(linked.GetType("PublicApi")));
+            Assert.Equal(new[] { ".ctor", "Hello", "Helper", "Unused" }, Names(linked.GetType("Used")));
+            Assert.Null(linked.GetType("Hidden"));
+        }
+
+        [Fact]
+        public void IncludeDirectoryRootsEveryAssembly()
+        {
+            var dir = Build(out _, out _);
+            var output = Path.Combine(dir, "out");
+            Assert.Equal(0, LinkTo(output, "--include-directory=" + dir).ExitCode);
+            Assert.Equal(new[] { ".ctor", "M" }, Names(Type(Path.Combine(output, "Lib.dll"), "NotUsed")));
+            Assert.True(File.Exists(Path.Combine(output, "App.dll")));
+        }
+
+        [Fact]
+        public void LinkXmlKeepsWhatItNames()
+        {
+            var dir = Build(out _, out var app);
+            var output = Path.Combine(dir, "out");
+            var descriptors = Directory.CreateDirectory(Path.Combine(dir, "descriptors")).FullName;
+            File.WriteAllText(Path.Combine(dir, "link.xml"), "<linker><assembly fullname=\"Lib\"><type fullname=\"NotUsed\"/><type fullname=\"Hidden\" feature=\"com\"/></assembly></linker>");
+            File.WriteAllText(Path.Combine(descriptors, "more.xml"), "<linker><assembly fullname=\"Lib\"><type fullname=\"PublicApi\" preserve=\"nothing\"><method name=\"Intern\"/></type></assembly></linker>");
+
+            Assert.Equal(0, LinkTo(output, "-a", app, "-x", Path.Combine(dir, "link.xml"), "-f", descriptors, "--disable-preserve-feature=com").ExitCode);
+            var linked = Read(Path.Combine(output, "Lib.dll")).MainModule;
+            Assert.Equal(new[] { ".ctor", "M" }, Names(linked.GetType("NotUsed")));
+            Assert.Equal(new[] { "Intern" }, Names(linked.GetType("PublicApi")));
+            Assert.Null(linked.GetType("Hidden"));
+        }
+
+        [Theory]
+        [InlineData("skip")]
+        [InlineData("copy")]
+        [InlineData("link")]
+        public void UserActionDecidesWhatIsWritten(string action)
+        {
+            var dir = Build(out var lib, out var app);
+            var output = Path.Combine(dir, "out");
+            Assert.Equal(0, LinkTo(output, "-a", app, "-u", action).ExitCode);
+            var written = Path.Combine(output, "Lib.dll");
+            Assert.Equal(action != "skip", File.Exists(written));
+            if (action != "skip")
+                Assert.Equal(action == "copy", File.ReadAllBytes(written).SequenceEqual(File.ReadAllBytes(lib)));
         }
     }
 }
