@@ -44,8 +44,7 @@ namespace Lib
         [Used(typeof(TypeArg)), Unused, MonoPInvokeCallback, Unity.IL2CPP.CompilerServices.Il2CppSetOption]
         public static object Run(int i) { Point p = default; s_Counter = (sbyte)i; new UsedAttribute(null); new ComImpl(); return new object[] { p, new System.Collections.Generic.List<Item>(), new Derived() }; }
     }
-}
-class App { static void Main() { Lib.Api.Run(1); UnityEngine.Native.Touch(); } }";
+}";
 
         static string Build(out string lib, out string app)
         {
@@ -130,6 +129,44 @@ class App { static void Main() { Lib.Api.Run(1); UnityEngine.Native.Touch(); } }
             Assert.Equal(action != "skip", File.Exists(written));
             if (action != "skip")
                 Assert.Equal(action == "copy", File.ReadAllBytes(written).SequenceEqual(File.ReadAllBytes(lib)));
+        }
+    
+
+        static ModuleDefinition LinkRules(params string[] options)
+        {
+            var dir = TempDirectory();
+            var app = Compile(dir, "App", "class App { static void Main() { Lib.Api.Run(1); UnityEngine.Native.Touch(); } }", Compile(dir, "Rules", RulesSource));
+            var output = Path.Combine(dir, "out");
+            var result = LinkTo(output, options.Prepend(app).Prepend("-a").ToArray());
+            Assert.True(result.ExitCode == 0, result.Output);
+            return Read(Path.Combine(output, "Rules.dll")).MainModule;
+        }
+
+        [Fact]
+        public void MarkerKeepsWhatKeptCodeNeedsAndUnityRulesApply()
+        {
+            var linked = LinkRules();
+            Assert.Equal(new[] { ".ctor", "V" }, Names(linked.GetType("Lib.Derived")));
+            Assert.Equal(new[] { "X", "Y" }, Names(linked.GetType("Lib.Point")));
+            Assert.NotNull(linked.GetType("Lib.Item"));
+            Assert.NotNull(linked.GetType("Lib.TypeArg"));
+            Assert.Equal(new[] { "A", "B" }, Names(linked.GetType("Lib.IComThing")));
+            Assert.Empty(Attributes(linked.GetType("Lib.Kept")));
+            Assert.Equal(new[] { "KeptMember" }, Names(linked.GetType("Lib.Members")));
+            Assert.Equal(new[] { "Touch", "m_Ptr" }, Names(linked.GetType("UnityEngine.Native")));
+            Assert.Contains("UnityEngineModuleAssembly", Attributes(linked.Assembly));
+        }
+
+        [Fact]
+        public void UsedAttributesOnlyKeepsAttributesWhoseTypeIsUsed()
+        {
+            var linked = LinkRules("--used-attrs-only", "--keep-link-time-attributes");
+            var run = linked.GetType("Lib.Api").Methods.Single(m => m.Name == "Run");
+            Assert.Equal(new[] { "Il2CppSetOptionAttribute", "MonoPInvokeCallbackAttribute", "UsedAttribute" }, Attributes(run));
+            Assert.Empty(Attributes(linked.GetType("Lib.Api").Fields.Single()));
+            Assert.Equal(new[] { "PreserveAttribute" }, Attributes(linked.GetType("Lib.Kept")));
+            Assert.DoesNotContain("UnusedAttribute", Attributes(linked.Assembly));
+            Assert.Contains("UnityEngineModuleAssembly", Attributes(linked.Assembly));
         }
     }
 }
