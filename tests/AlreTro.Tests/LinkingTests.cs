@@ -168,5 +168,80 @@ namespace Lib
             Assert.DoesNotContain("UnusedAttribute", Attributes(linked.Assembly));
             Assert.Contains("UnityEngineModuleAssembly", Attributes(linked.Assembly));
         }
+
+        [Theory]
+        [InlineData("UltraConservative")]
+        [InlineData("LessConservative")]
+        public void UnityRootAssemblyKeepsMonoBehaviours(string strategy)
+        {
+            var dir = TempDirectory();
+            var engine = Compile(dir, "Engine", "namespace UnityEngine { public class Object {} public class MonoBehaviour : Object {} public class ScriptableObject : Object {} }");
+            var game = Compile(dir, "Game", @"
+[System.Serializable] public class Settings { public int Level; }
+public struct Stats { public int Hp; }
+public class Player : UnityEngine.MonoBehaviour { public Settings settings; public Stats[] stats; void Update() { System.Console.WriteLine(); } void Empty() {} }
+public class Helper {}", engine);
+            var output = Path.Combine(dir, "out");
+            Assert.Equal(0, LinkTo(output, "--include-unity-root-assembly=" + game, "--unity-root-strategy=" + strategy).ExitCode);
+            var linked = Read(Path.Combine(output, "Game.dll")).MainModule;
+            var all = strategy == "UltraConservative";
+            Assert.Equal(all, linked.GetType("Helper") != null);
+            Assert.Equal(all ? new[] { ".ctor", "Empty", "Update", "settings", "stats" } : new[] { ".ctor", "Update", "settings", "stats" }, Names(linked.GetType("Player")));
+            Assert.Equal(new[] { "Level" }, Names(linked.GetType("Settings")).Except(new[] { ".ctor" }));
+            Assert.Equal(new[] { "Hp" }, Names(linked.GetType("Stats")));
+        }
+
+        [Fact]
+        public void OutputOptions()
+        {
+            var dir = Build(out _, out var app);
+            var mvid = Read(app).MainModule.Mvid;
+            var output = Path.Combine(dir, "out");
+            Assert.Equal(0, LinkTo(output, "-a", app, "--dump-dependencies", "--link-symbols", "--disable-regen-guid").ExitCode);
+            Assert.Equal(mvid, Read(Path.Combine(output, "App.dll")).MainModule.Mvid);
+            Assert.True(File.Exists(Path.Combine(output, "App.pdb")));
+            using (var dump = new StreamReader(new GZipStream(File.OpenRead(Path.Combine(output, "linker-dependencies.xml.gz")), CompressionMode.Decompress)))
+                Assert.Contains("System.String Used::Hello()", dump.ReadToEnd());
+
+            Assert.Equal(0, LinkTo(output, "-a", app, "--no-sweep").ExitCode);
+            Assert.NotEqual(mvid, Read(Path.Combine(output, "App.dll")).MainModule.Mvid);
+            Assert.NotNull(Type(Path.Combine(output, "Lib.dll"), "NotUsed"));
+
+            var unused = Compile(dir, "Unused", "public class Nothing {}");
+            var lib2 = Compile(dir, "Lib2", "public class L { public static void Used() {} public static object NotCalled() { return new Nothing(); } }", unused);
+            var withUnused = Compile(dir, "App2", "class App { static void Main() { L.Used(); } }", lib2);
+            Assert.Equal(0, LinkTo(output, "-a", withUnused).ExitCode);
+            Assert.False(File.Exists(Path.Combine(output, "Unused.dll")));
+            Assert.Equal(0, LinkTo(output, "-a", withUnused, "--do-not-delete-assemblies").ExitCode);
+            Assert.True(File.Exists(Path.Combine(output, "Unused.dll")));
+        }
+
+        [Fact]
+        public void LoggingOptions()
+        {
+            var dir = Build(out _, out var app);
+            var output = Path.Combine(dir, "out");
+            Assert.Contains("Step: MarkStep", LinkTo(output, "-a", app).Output.Replace("UnityMarkStep", "MarkStep"));
+            Assert.Equal("", LinkTo(output, "-a", app, "--silent").Output);
+            var reduced = LinkTo(output, "-a", app, "--reduced-tracing").Output;
+            Assert.Contains("Output:", reduced);
+            Assert.DoesNotContain("Step:", reduced);
+
+            var snapshots = Path.Combine(dir, "snapshots");
+            Assert.Equal(0, LinkTo(output, "-a", app, "--enable-snapshot", "--snapshot-out=" + snapshots).ExitCode);
+            var snapshot = Directory.GetDirectories(snapshots).Single();
+            Assert.Contains("Output:", File.ReadAllText(Path.Combine(snapshot, "Messages.log")));
+            Assert.True(File.Exists(Path.Combine(snapshot, "Inputs", "App.dll")));
+            Assert.True(File.Exists(Path.Combine(snapshot, "Output", "Lib.dll")));
+        }
+
+        [Fact]
+        public void ProfileOptionsAddProfileFolders()
+        {
+            var descriptors = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "descriptors", "unityaot")).FullName;
+            Assert.True(LinkerOptions.InitAndSetup(new[] { "--dotnetprofile=unityaot", "--include-profile-search-dirs", "--include-profile-descriptors" }));
+            Assert.Equal(new[] { Path.Combine(AppContext.BaseDirectory, "profiles", "unityaot") }, LinkerOptions.SearchDirectory.Select(d => d.ToString()));
+            Assert.Equal(new[] { descriptors }, LinkerOptions.DescriptorDirectory.Select(d => d.ToString()));
+        }
     }
 }
