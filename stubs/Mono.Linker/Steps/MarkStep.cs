@@ -76,6 +76,7 @@ namespace Mono.Linker.Steps
             if (Annotations.GetAction(type.Module.Assembly) != AssemblyAction.Link)
                 return;
 
+            Annotations.Processed(item);
             using (EnterScope(item))
             {
                 MarkType(member.DeclaringType);
