@@ -61,7 +61,7 @@ namespace Unity.IL2CPP.Common
 
     public static class MethodReferenceComparer
     {
-        public static bool AreSignaturesEqual(MethodDefinition definition, MethodReference reference)
+        public static bool AreSignaturesEqual(MethodReference definition, MethodReference reference)
         {
             return definition.Name == reference.Name
                 && definition.ReturnType.FullName == reference.ReturnType.FullName

@@ -20,7 +20,7 @@ namespace Unity.IL2CPP
     {
         public static bool IsInterfaceImplementation(MethodReference missing, MethodDefinition candidate)
         {
-            if (candidate.Overrides.Any(o => o.Name == missing.Name && o.DeclaringType.FullName == missing.DeclaringType.FullName))
+            if (candidate.Overrides.Any(o => o.DeclaringType.FullName == missing.DeclaringType.FullName && MethodReferenceComparer.AreSignaturesEqual(o, missing)))
                 return true;
             return candidate.IsVirtual && MethodReferenceComparer.AreSignaturesEqual(candidate, missing);
         }
