@@ -96,9 +96,11 @@ namespace AlreTro
             foreach (var xml in (LinkerOptions.IncludeLinkXml ?? new List<NPath>()).Select(x => x.ToString()).Concat((LinkerOptions.DescriptorDirectory ?? new List<NPath>()).Where(d => d.DirectoryExists()).SelectMany(d => Directory.GetFiles(d.ToString(), "*.xml"))))
                 pipeline.AppendStep(new ResolveFromXmlStep(xml, disabledFeatures));
             pipeline.AppendStep(new LoadReferencesStep());
+            pipeline.AppendStep(new SetupEngineStrippingStep());
             pipeline.AppendStep(new ResolveFromPreserveAttribute());
             pipeline.AppendStep(new UnityMarkStep());
             pipeline.AppendStep(new AddUnresolvedStubsStep());
+            pipeline.AppendStep(new RemoveUnusedEngineModulesStep());
             if (!LinkerOptions.NoSweep)
                 pipeline.AppendStep(new SweepStep(!LinkerOptions.DoNotDeleteAssemblies, !LinkerOptions.DisableKeepFacades));
             pipeline.AppendStep(new OutputStep(LinkerOptions.LinkSymbols, !LinkerOptions.DisableRegenGuid));

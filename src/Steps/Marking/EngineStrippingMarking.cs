@@ -96,7 +96,7 @@ namespace AlreTro.Steps.Marking
         private void MarkModuleReferences(EngineModule module, bool markEngineModule)
         {
             foreach (var m in module.ResolvedReferences(Context))
-                MarkModule(m, markEngineModule);
+                MarkModule(m);
         }
 
         private void MarkRequiredByNativeMembers(EngineModule module)
