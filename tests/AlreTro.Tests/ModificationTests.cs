@@ -62,57 +62,36 @@ namespace AlreTro.Tests
             return body.Variables[index];
         }
 
-        // Compiles source, sets the given bodies of class C and links it with the options.
-        private static string Link(string source, string options, params (string Method, string Il)[] bodies)
+        // Sets the body of F in class C of the assembly at path.
+        private static void Patch(string path, string il)
+        {
+            using (var assembly = AssemblyDefinition.ReadAssembly(path, new ReaderParameters { ReadWrite = true }))
+            {
+                Body(assembly.MainModule.Types.Single(t => t.Name == "C").Methods.Single(m => m.Name == "F"), il);
+                assembly.Write();
+            }
+            File.Delete(Path.ChangeExtension(path, ".pdb"));
+        }
+
+        // Compiles source, sets the body of C.F if given, and links it with the options.
+        private static string Link(string source, string options, string il = null)
         {
             var dir = TestBuilder.TempDirectory();
             var app = TestBuilder.Compile(dir, "App", source);
-            using (var assembly = AssemblyDefinition.ReadAssembly(app, new ReaderParameters { ReadWrite = true }))
-            {
-                foreach (var (name, il) in bodies)
-                    Body(assembly.MainModule.GetType("C").Methods.Single(m => m.Name == name), il);
-                assembly.Write();
-            }
-            return LinkFile(app, options);
+            if (il != null)
+                Patch(app, il);
+            var result = LinkFile(app, options);
+            Assert.True(result.ExitCode == 0, result.Output);
+            return Path.Combine(dir, "out", "App.dll");
         }
 
-        private static string LinkFile(string app, string options)
+        private static (int ExitCode, string Output) LinkFile(string app, string options)
         {
-            var dir = Path.GetDirectoryName(app);
-            var output = Path.Combine(dir, "out");
-            Directory.CreateDirectory(output);
-            // TODO: TestBuilder.Link once the marker works
-            foreach (var f in typeof(LinkerOptions).GetFields().Where(f => f.Name.StartsWith("Enable") && f.FieldType != typeof(bool)))
-                f.SetValue(null, null);
-            LinkerOptions.SkipModificationExceptions = LinkerOptions.AllowVisibilityChanges = false;
-            LinkerOptions.Dotnetruntime = DotnetRuntime.Undefined;
-            LinkerOptions.UserAction = AssemblyAction.Link;
-            foreach (var option in options.Split(' ', StringSplitOptions.RemoveEmptyEntries))
-            {
-                var parts = option.TrimStart('-').Split('=');
-                var field = typeof(LinkerOptions).GetFields().Single(f => f.Name.ToLower() == parts[0].Replace("-", ""));
-                if (field.FieldType == typeof(bool))
-                    field.SetValue(null, true);
-                else if (field.FieldType.IsEnum)
-                    field.SetValue(null, Enum.Parse(field.FieldType, parts[1], true));
-                else
-                {
-                    var list = (List<Feature>)field.GetValue(null) ?? new List<Feature>();
-                    list.Add(Enum.Parse<Feature>(parts[1]));
-                    field.SetValue(null, list);
-                }
-            }
-            var resolver = new CachingAssemblyResolver();
-            resolver.AddSearchDirectory(dir);
-            resolver.AddSearchDirectory(TestBuilder.RuntimeDirectory);
-            var context = new UnityLinkContext(resolver) { CoreAction = LinkerOptions.CoreAction, UserAction = LinkerOptions.UserAction, Logger = new ConsoleLogger() };
-            var linked = context.Resolve(app);
-            foreach (var method in linked.MainModule.GetTypes().SelectMany(t => t.Methods))
-                context.Annotations.Mark(method);
-            new ModificationPass().Process(context);
-            linked.Write(Path.Combine(output, "App.dll"));
-            File.Copy(Path.ChangeExtension(app, ".runtimeconfig.json"), Path.Combine(output, "App.runtimeconfig.json"));
-            return Path.Combine(output, "App.dll");
+            var output = Path.Combine(Path.GetDirectoryName(app), "out");
+            var result = TestBuilder.Link(new[] { "-a", app, "-d", TestBuilder.RuntimeDirectory, "-o", output }.Concat(options.Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToArray());
+            if (result.ExitCode == 0)
+                File.Copy(Path.ChangeExtension(app, ".runtimeconfig.json"), Path.Combine(output, "App.runtimeconfig.json"));
+            return result;
         }
 
         private static MethodBody Method(string path, string name) => TestBuilder.Type(path, "C").Methods.Single(m => m.Name == name).Body;
@@ -132,7 +111,7 @@ namespace AlreTro.Tests
         [InlineData("ldc.i4.3 dup clt", "0")]
         public void ConstantCompareReduction(string il, string expected)
         {
-            var output = Link(Program, "--enable-feature=ConstantCompareReduction", ("F", il + " ret"));
+            var output = Link(Program, "--enable-feature=ConstantCompareReduction", il + " ret");
             Assert.Equal($"ldc.i4.{expected} ret", Il(output, "F"));
             Assert.Equal(expected, TestBuilder.Run(output));
         }
@@ -141,7 +120,7 @@ namespace AlreTro.Tests
         public void ComparisonIsNotFoldedWhenABranchLandsAmongItsOperands()
         {
             var il = "ldc.i4.7 ldc.i4.1 brtrue @5 pop ldc.i4.3 ldc.i4.5 clt ret";
-            var output = Link(Program, "--enable-feature=ConstantCompareReduction", ("F", il));
+            var output = Link(Program, "--enable-feature=ConstantCompareReduction", il);
             Assert.Equal(il.Replace(" @5", ""), Il(output, "F"));
             Assert.Equal("0", TestBuilder.Run(output));
         }
@@ -149,8 +128,7 @@ namespace AlreTro.Tests
         [Fact]
         public void CleanupEmptyBranches()
         {
-            var output = Link(Program, "--enable-feature=CleanupEmptyBranches",
-                ("F", "ldc.i4.0 brtrue @3 nop br @4 ldc.i4.1 brtrue @6 ldc.i4.2 dup beq @9 leave @10 leave @13 pop leave @13 ldc.i4.7 ret | catch 0 11 13"));
+            var output = Link(Program, "--enable-feature=CleanupEmptyBranches", "ldc.i4.0 brtrue @3 nop br @4 ldc.i4.1 brtrue @6 ldc.i4.2 dup beq @9 leave @10 leave @13 pop leave @13 ldc.i4.7 ret | catch 0 11 13");
             Assert.Equal("ldc.i4.0 brtrue.s nop ldc.i4.1 pop leave.s leave.s pop leave.s ldc.i4.7 ret", Il(output, "F"));
             var body = Method(output, "F");
             Assert.Same(body.Instructions[3], body.Instructions[1].Operand);
@@ -160,8 +138,7 @@ namespace AlreTro.Tests
         [Fact]
         public void CleanupStrandedUnusedStores()
         {
-            var output = Link(Program, "--enable-feature=CleanupStrandedUnusedStores",
-                ("F", "ldc.i4.5 stloc 0 call G stloc 1 ldc.i4.1 ldc.i4.0 brtrue @7 ldc.i4.2 add stloc 2 ldc.i4.7 ret"));
+            var output = Link(Program, "--enable-feature=CleanupStrandedUnusedStores", "ldc.i4.5 stloc 0 call G stloc 1 ldc.i4.1 ldc.i4.0 brtrue @7 ldc.i4.2 add stloc 2 ldc.i4.7 ret");
             Assert.Equal("call stloc.1 ldc.i4.1 ldc.i4.0 brtrue.s ldc.i4.2 add pop ldc.i4.7 ret", Il(output, "F"));
             Assert.Equal("7", TestBuilder.Run(output));
         }
@@ -169,7 +146,7 @@ namespace AlreTro.Tests
         [Fact]
         public void StoreRemovalMovesTheTryStart()
         {
-            var output = Link(Program, "--enable-feature=CleanupStrandedUnusedStores", ("F", "ldc.i4.5 stloc 0 leave @5 pop leave @5 ldc.i4.7 ret | catch 0 3 5"));
+            var output = Link(Program, "--enable-feature=CleanupStrandedUnusedStores", "ldc.i4.5 stloc 0 leave @5 pop leave @5 ldc.i4.7 ret | catch 0 3 5");
             Assert.Equal("leave.s pop leave.s ldc.i4.7 ret", Il(output, "F"));
             var body = Method(output, "F");
             Assert.Same(body.Instructions[0], body.ExceptionHandlers.Single().TryStart);
@@ -179,7 +156,7 @@ namespace AlreTro.Tests
         [Fact]
         public void CleanupUnusedLocals()
         {
-            var output = Link(Program, "--enable-feature=CleanupUnusedLocals", ("F", "ldc.i4.7 stloc 2 ldloc 2 ret"));
+            var output = Link(Program, "--enable-feature=CleanupUnusedLocals", "ldc.i4.7 stloc 2 ldloc 2 ret");
             Assert.Equal("ldc.i4.7 stloc.0 ldloc.0 ret", Il(output, "F"));
             Assert.Single(Method(output, "F").Variables);
             Assert.Equal("7", TestBuilder.Run(output));
@@ -191,7 +168,7 @@ namespace AlreTro.Tests
         [InlineData("leave @5 pop leave @5 pop leave @5 ldc.i4.7 ret | catch 0 1 3 | catch 0 3 5", "leave.s leave.s pop leave.s ldc.i4.7 ret")]
         public void EmptyScopeRemoval(string il, string expected)
         {
-            var output = Link(Program, "--enable-feature=EmptyScopeRemoval", ("F", il));
+            var output = Link(Program, "--enable-feature=EmptyScopeRemoval", il);
             Assert.Equal(expected, Il(output, "F"));
             Assert.Equal("7", TestBuilder.Run(output));
         }
@@ -248,8 +225,28 @@ public class C {
             var lib = TestBuilder.Compile(dir, "Lib", "public static class L { public static int Seven() => 7; }");
             var app = TestBuilder.Compile(dir, "App", "public static class C { static void Main() { System.Console.Write(L.Seven()); } }", lib);
             File.Delete(lib);
-            var e = Record.Exception(() => LinkFile(app, "--enable-feature=Inlining " + options));
-            Assert.Equal(linked, e == null);
+            var result = LinkFile(app, "--skip-unresolved --enable-feature=Inlining " + options);
+            Assert.Equal(linked, result.ExitCode == 0);
+            Assert.Contains("Lib", result.Output);
+        }
+
+        // Linking the core assemblies of the running runtime (ReadyToRun images) cannot be written, so the
+        // pass runs here on a context of its own.
+        [Fact]
+        public void ExperimentalEditorOptionsModifyCoreAssembliesOnly()
+        {
+            var dir = TestBuilder.TempDirectory();
+            var core = TestBuilder.Compile(dir, "System.Widgets", "namespace W { public static class C { public static int F() => 0; } }");
+            var app = TestBuilder.Compile(dir, "App", "public static class C { public static int F() => 0; }");
+            Patch(core, "ldc.i4.3 ldc.i4.5 clt ret");
+            Patch(app, "ldc.i4.3 ldc.i4.5 clt ret");
+            Assert.True(LinkerOptions.InitAndSetup(new[] { "--use-editor-options", "--rule-set=experimental", "--dotnetprofile=unityaot", "--dotnetruntime=il2cpp", "--platform=Android" }));
+            var context = new UnityLinkContext(new CachingAssemblyResolver()) { CoreAction = LinkerOptions.CoreAction, UserAction = LinkerOptions.UserAction };
+            var methods = new[] { core, app }.Select(context.Resolve).Select(a => a.MainModule.Types.Single(t => t.Name == "C").Methods.Single(m => m.Name == "F")).ToArray();
+            foreach (var method in methods)
+                context.Annotations.Mark(method);
+            new ModificationPass().Process(context);
+            Assert.Equal(new[] { "ldc.i4.1 ret", "ldc.i4.3 ldc.i4.5 clt ret" }, methods.Select(m => string.Join(" ", m.Body.Instructions.Select(i => i.OpCode.Name))));
         }
     }
 }
