@@ -42,7 +42,7 @@ namespace Lib
     {
         [ContextStatic] static int s_Counter;
         [Used(typeof(TypeArg)), Unused, MonoPInvokeCallback, Unity.IL2CPP.CompilerServices.Il2CppSetOption]
-        public static object Run(int i) { Point p = default; s_Counter = (sbyte)i; new UsedAttribute(null); new ComImpl(); return new object[] { p, new System.Collections.Generic.List<Item>(), new Derived() }; }
+        public static object Run(int i) { Point p = default; s_Counter = (sbyte)i; new UsedAttribute(null); new ComImpl(); return new object[] { p, new System.Collections.Generic.List<Item>(), new Derived(), new Item[1, 1] }; }
     }
 }";
 

@@ -180,17 +180,12 @@ public class C {
         public void ExperimentalEditorOptionsModifyCoreAssembliesOnly()
         {
             var dir = TempDirectory();
-            var core = Compile(dir, "System.Widgets", "public static class C { public static int F() => 0; }");
-            var app = Compile(dir, "App", "public static class C { public static int F() => 0; }");
+            var core = Compile(dir, "System.Widgets", "namespace W { public static class C { public static int F() => 0; } }");
+            var app = Compile(dir, "App", "public static class C { public static int F() => 0; static void Main() { System.Console.Write(F() + W.C.F()); } }", core);
             Patch(core, "ldc.i4.3 ldc.i4.5 clt ret");
             Patch(app, "ldc.i4.3 ldc.i4.5 clt ret");
-            Assert.True(LinkerOptions.InitAndSetup(new[] { "--use-editor-options", "--rule-set=experimental", "--dotnetprofile=unityaot", "--dotnetruntime=il2cpp", "--platform=Android" }));
-            var context = new UnityLinkContext(new CachingAssemblyResolver()) { CoreAction = LinkerOptions.CoreAction, UserAction = LinkerOptions.UserAction };
-            var methods = new[] { core, app }.Select(p => context.Resolve(p).MainModule.GetType("C").Methods.Single(m => m.Name == "F")).ToArray();
-            foreach (var method in methods)
-                context.Annotations.Mark(method);
-            new ModificationPass().Process(context);
-            Assert.Equal(new[] { "ldc.i4.1 ret", "ldc.i4.3 ldc.i4.5 clt ret" }, methods.Select(m => string.Join(" ", m.Body.Instructions.Select(i => i.OpCode.Name))));
+            Assert.Equal("ldc.i4.3 ldc.i4.5 clt ret", Il(Linked(app, "--use-editor-options --rule-set=experimental --dotnetprofile=unityaot --dotnetruntime=il2cpp --platform=Android")));
+            Assert.Equal("ldc.i4.1 ret", string.Join(" ", Type(Path.Combine(dir, "out", "System.Widgets.dll"), "W.C").Methods.Single(m => m.Name == "F").Body.Instructions.Select(i => i.OpCode.Name)));
         }
     }
 }

@@ -192,7 +192,10 @@ namespace Mono.Linker.Steps
             {
                 MarkCustomAttributes(parameter);
                 foreach (var constraint in parameter.Constraints)
+                {
+                    MarkCustomAttributes(constraint);
                     MarkType(constraint.ConstraintType);
+                }
             }
         }
 
@@ -292,6 +295,8 @@ namespace Mono.Linker.Steps
                 method = instance.ElementMethod;
             }
             MarkType(method.DeclaringType);
+            if (method.DeclaringType.IsArray)
+                return;
             var definition = Resolve(method.Resolve);
             if (definition == null)
                 HandleUnresolvedMethod(method);

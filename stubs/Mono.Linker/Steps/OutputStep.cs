@@ -27,6 +27,8 @@ namespace Mono.Linker.Steps
                 switch (context.Annotations.GetAction(assembly))
                 {
                     case AssemblyAction.Link:
+                        // A ReadyToRun image is written back as plain IL.
+                        module.Attributes = (module.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
                         if (_regenGuid)
                             module.Mvid = Guid.NewGuid();
                         var writeSymbols = _linkSymbols && module.HasSymbols;

@@ -68,11 +68,19 @@ namespace Mono.Linker.Steps
                 SweepAttributes(method.MethodReturnType);
                 foreach (var parameter in method.Parameters)
                     SweepAttributes(parameter);
-                foreach (var parameter in method.GenericParameters)
-                    SweepAttributes(parameter);
+                SweepGenericParameters(method);
             }
-            foreach (var parameter in type.GenericParameters)
+            SweepGenericParameters(type);
+        }
+
+        private void SweepGenericParameters(IGenericParameterProvider provider)
+        {
+            foreach (var parameter in provider.GenericParameters)
+            {
                 SweepAttributes(parameter);
+                foreach (var constraint in parameter.Constraints)
+                    SweepAttributes(constraint);
+            }
         }
 
         private void SweepAttributes(ICustomAttributeProvider provider)
