@@ -72,7 +72,7 @@ namespace AlreTro.Steps
         private static bool IsEngineAssembly(AssemblyDefinition assembly)
         {
             var name = assembly.Name.Name;
-            return name == "UnityEngine" || name.StartsWith("UnityEngine.") && name.EndsWith("Module");
+            return name == "UnityEngine" || name == "UnityEngine.CoreModule" || AssemblyUtils.IsUnityEngineModule(assembly);
         }
 
         private static string SpecialModuleFor(EngineStrippingFlags flag)

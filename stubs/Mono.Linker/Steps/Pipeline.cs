@@ -17,11 +17,6 @@ namespace Mono.Linker.Steps
             _steps.Add(step);
         }
 
-        public IEnumerable<IStep> GetSteps()
-        {
-            return _steps;
-        }
-
         public void Process(LinkContext context)
         {
             foreach (var step in _steps)
