@@ -118,7 +118,7 @@ namespace AlreTro.EngineStripping
         {
             yield return new AssemblyNameReference(name, null);
 
-            yield return new AssemblyNameReference("UnityEngine." + name, null);
+            yield return new AssemblyNameReference(name + "Module", null);
 
             yield return new AssemblyNameReference(ManagedAssemblyNameFor(name), null);
         }
@@ -135,7 +135,7 @@ namespace AlreTro.EngineStripping
             if (module != null)
                 return module;
 
-            module = modules.FirstOrDefault(m => ("UnityEngine." + m.Name == name.Name));
+            module = modules.FirstOrDefault(m => (m.Name + "Module" == name.Name));
 
             if (module != null)
                 return module;

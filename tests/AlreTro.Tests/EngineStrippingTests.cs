@@ -165,7 +165,7 @@ namespace UnityEngine." + m + " { public class " + m + @"Object : UnityEngine.Ob
 
         [Theory]
         [InlineData("AI")]
-        [InlineData("AIModule")]
+        [InlineData("UnityEngine.AI")]
         [InlineData("UnityEngine.AIModule")]
         public void ModuleNameFormsFindTheSameModule(string name)
         {
