@@ -27,6 +27,9 @@ namespace AlreTro
 
         public override bool KeepUsedAttributeTypesOnly => LinkerOptions.UsedAttrsOnly;
         public override CodeOptimizations DisabledOptimizations => LinkerOptions.DisableOptimization;
+        public override bool KeepMembersForDebugger => LinkerOptions.KeepDebugMembers;
+        public override bool StripSecurity => LinkerOptions.StripSecurity;
+        public override bool EnableReport => LinkerOptions.EnableReport;
         public RuntimeProfile DotnetProfile => LinkerOptions.Dotnetprofile;
         public bool DisableEngineModuleSupport => LinkerOptions.DisableEngineModuleSupport;
         public bool EnableEngineModuleStripping => LinkerOptions.EnableEngineModuleStripping;

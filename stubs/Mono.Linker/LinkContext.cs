@@ -8,6 +8,7 @@ namespace Mono.Linker
     public class LinkContext
     {
         private readonly Dictionary<string, AssemblyDefinition> _assemblies = new Dictionary<string, AssemblyDefinition>();
+        private readonly Dictionary<string, string> _parameters = new Dictionary<string, string>();
 
         public LinkContext(AssemblyResolver resolver, AnnotationStore annotations)
         {
@@ -22,9 +23,23 @@ namespace Mono.Linker
         public AssemblyAction CoreAction { get; set; }
         public AssemblyAction UserAction { get; set; }
         public ReaderParameters ReaderParameters { get; set; } = new ReaderParameters();
+        public Dictionary<string, AssemblyAction> Actions { get; } = new Dictionary<string, AssemblyAction>();
 
         public virtual bool KeepUsedAttributeTypesOnly => false;
         public virtual CodeOptimizations DisabledOptimizations => CodeOptimizations.None;
+        public virtual bool KeepMembersForDebugger => false;
+        public virtual bool StripSecurity => false;
+        public virtual bool EnableReport => false;
+
+        public void SetParameter(string key, string value)
+        {
+            _parameters[key] = value;
+        }
+
+        public string GetParameter(string key)
+        {
+            return _parameters.TryGetValue(key, out var value) ? value : null;
+        }
 
         public IEnumerable<AssemblyDefinition> GetAssemblies()
         {
@@ -55,7 +70,7 @@ namespace Mono.Linker
         private AssemblyDefinition Register(AssemblyDefinition assembly)
         {
             _assemblies[assembly.Name.Name] = assembly;
-            Annotations.SetAction(assembly, IsCore(assembly.Name) ? CoreAction : UserAction);
+            Annotations.SetAction(assembly, Actions.TryGetValue(assembly.Name.Name, out var action) ? action : IsCore(assembly.Name) ? CoreAction : UserAction);
             return assembly;
         }
     }

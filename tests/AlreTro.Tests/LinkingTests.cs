@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Mono.Cecil;
 using Xunit;
 using static AlreTro.Tests.TestBuilder;
@@ -11,10 +12,17 @@ namespace AlreTro.Tests
     public class LinkingTests
     {
         const string LibSource = @"
-public class Used { public static string Hello() { return ""hello "" + Helper(); } static string Helper() { return ""lib""; } public void Unused() {} }
+[System.Security.SecurityCritical, System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand)]
+public class Used { [System.Security.SuppressUnmanagedCodeSecurity] public static string Hello() { return ""hello "" + Helper(); } static string Helper() { return ""lib""; } public void Unused() {} }
 public class NotUsed { public void M() {} }
 public class PublicApi { public void Pub() {} protected void Fam() {} internal void Intern() {} private void Priv() {} }
-internal class Hidden {}";
+internal class Hidden {}
+namespace N
+{
+    [System.Diagnostics.DebuggerDisplay(""{Name} has {Count()}""), System.Diagnostics.DebuggerTypeProxy(typeof(P))] public class D { public string Name => """"; public int Count() => 0; public void Other() {} }
+    public class P { public P(D d) {} public int Items => 0; }
+    public class Api { public class Inner {} public Api(string s) {} public void M(int i) {} public void M(string s) {} public int F; public int Prop { get; set; } public event System.Action E; }
+}";
 
         const string RulesSource = @"
 using System;
@@ -131,6 +139,92 @@ namespace Lib
                 Assert.Equal(action == "copy", File.ReadAllBytes(written).SequenceEqual(File.ReadAllBytes(lib)));
         }
     
+
+        [Fact]
+        public void KeepOptions()
+        {
+            var dir = Build(out var lib, out var app);
+            var output = Path.Combine(dir, "out");
+            var api = Path.Combine(dir, "api.xml");
+            File.WriteAllText(api, "<assemblies><assembly name='Lib'><namespaces><namespace name='N'><classes><class name='D'/><class name='Missing'/><class name='Api'><methods><method name='M(System.Int32)'/></methods><fields><field name='F'/></fields>"
+                + "<constructors><constructor name='.ctor(System.String)'/></constructors><properties><property name='Prop'/></properties><events><event name='E'/></events><classes><class name='Inner'/></classes></class></classes></namespace></namespaces></assembly></assemblies>");
+            File.Delete(Path.ChangeExtension(lib, ".pdb"));
+            var assembly = Read(lib);
+            assembly.MainModule.Resources.Add(new EmbeddedResource("Lib.xml", ManifestResourceAttributes.Public, System.Text.Encoding.UTF8.GetBytes("<linker><assembly fullname='Lib'><type fullname='NotUsed'/></assembly></linker>")));
+            assembly.Write(lib);
+            ModuleDefinition linked = null;
+            string[] Kept(string type) => Names(linked.GetType("N." + type));
+
+            var result = LinkTo(output, "-a", app, "-i", api, "--keep-debug-members");
+            Assert.Contains("no class matches Missing", result.Output);
+            linked = Read(Path.Combine(output, "Lib.dll")).MainModule;
+            Assert.Equal(new[] { ".ctor", "<Prop>k__BackingField", "E", "F", "M", "add_E", "get_Prop", "remove_E", "set_Prop" }, Kept("Api"));
+            Assert.NotNull(linked.GetType("N.Api/Inner"));
+            Assert.Equal(new[] { "Count", "get_Name", ".ctor", "get_Items" }, Kept("D").Concat(Kept("P")));
+            Assert.NotNull(linked.GetType("NotUsed"));
+            Assert.Empty(linked.Resources);
+
+            foreach (var option in new[] { "--disable-embedded-link-xml", "--disable-strip-resources" })
+            {
+                Assert.Equal(0, LinkTo(output, "-a", app, "-i", api, option).ExitCode);
+                linked = Read(Path.Combine(output, "Lib.dll")).MainModule;
+                Assert.Empty(Kept("D").Concat(Kept("P")));
+                Assert.Equal(option == "--disable-strip-resources", linked.GetType("NotUsed") != null);
+                Assert.Single(linked.Resources);
+            }
+        }
+
+        [Fact]
+        public void OutputHoldsOptions()
+        {
+            var dir = Build(out _, out var app);
+            foreach (var name in new[] { "I18N", "I18N.West", "I18N.Rare" })
+                Compile(dir, name, "class C {}");
+            var output = Path.Combine(dir, "out");
+            Assert.Equal(0, LinkTo(output, "-a", app, "--strip-security", "--enable-report", "-p", "copy,App", "-l", "west").ExitCode);
+            var used = Type(Path.Combine(output, "Lib.dll"), "Used");
+            Assert.False(used.HasSecurity || used.HasSecurityDeclarations);
+            Assert.Empty(Attributes(used).Concat(used.Methods.SelectMany(Attributes)));
+            Assert.Equal(File.ReadAllBytes(app), File.ReadAllBytes(Path.Combine(output, "App.dll")));
+            Assert.Equal(new[] { "I18N.dll", "I18N.West.dll" }, Directory.GetFiles(output, "I18N*").Select(Path.GetFileName).OrderBy(n => n.Length));
+            Assert.Contains("  System.String Used::Hello()", File.ReadAllLines(Path.Combine(output, "preservation-report.txt")).SkipWhile(l => l != "Lib"));
+
+            Assert.Equal(0, LinkTo(output, "-a", app).ExitCode);
+            Assert.True(Type(Path.Combine(output, "Lib.dll"), "Used").HasSecurity);
+            foreach (var mistake in new[] { "-p,copy", "-p,bogus,Lib", "-l,bogus" })
+            {
+                var result = LinkTo(output, mistake.Split(',', 2).Prepend(app).Prepend("-a").ToArray());
+                Assert.Equal(1, result.ExitCode);
+                Assert.Contains(mistake.Substring(0, 2), result.Output);
+            }
+        }
+
+        [Fact]
+        public async Task RunOptions()
+        {
+            var dir = Build(out _, out var app);
+            var output = Path.Combine(dir, "out");
+            var steps = Compile(dir, "Steps", "public class S : Mono.Linker.Steps.IStep { public void Process(Mono.Linker.LinkContext c) { System.Console.WriteLine(\"[\" + c.GetParameter(\"k\") + c.GetParameter(\"x\") + \"] \" + c.Annotations.IsMarked(c.Resolve(new Mono.Cecil.AssemblyNameReference(\"Lib\", null)).MainModule.GetType(\"Used\"))); } }");
+            var result = LinkTo(output, "-a", app, "-s", "MarkStep:S," + steps, "-m", "k,v", "--enable-profiling");
+            Assert.Contains("[v] True", result.Output);
+            var profile = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "profile.json"))).RootElement.EnumerateArray().Select(e => e.GetProperty("step").GetString()).ToList();
+            Assert.Equal("S", profile[profile.IndexOf("UnityMarkStep") + 1]);
+            foreach (var missing in new[] { "Nope", "Bogus:S" })
+            {
+                result = LinkTo(output, "-a", app, "-s", missing + "," + steps);
+                Assert.Equal(1, result.ExitCode);
+                Assert.Contains(missing.Split(':')[0], result.Output);
+            }
+
+            var resume = Path.Combine(output, "DeleteToResume.txt");
+            var run = Task.Run(() => LinkTo(output, "-a", app, "--enable-pause"));
+            while (!File.Exists(resume))
+                await Task.Delay(50);
+            await Task.Delay(500);
+            Assert.False(run.IsCompleted);
+            File.Delete(resume);
+            Assert.Equal(0, (await run).ExitCode);
+        }
 
         static ModuleDefinition LinkRules(params string[] options)
         {

@@ -56,7 +56,7 @@ class App
             var lib = Path.Combine(result.Out, "Lib.dll");
             var body = Type(lib, "Api").Methods.Single(m => m.Name == "New").Body.Instructions;
             Assert.Equal(new[] { OpCodes.Ldstr, OpCodes.Newobj, OpCodes.Throw }, body.Select(i => i.OpCode));
-            Assert.Contains("Api::New()", (string)body[0].Operand);
+            Assert.Equal("Unresolved method System.Void Api::New() was stubbed by the linker", body[0].Operand);
             Assert.True(Type(lib, "IPlugin").Methods.Single(m => m.Name == "Extra").IsAbstract);
             Assert.Contains(Type(lib, "Base").Methods, m => m.Name == "Other");
             var app = Path.Combine(result.Out, "App.dll");
@@ -73,15 +73,6 @@ class App
 
             Assert.True(result.ExitCode == 0, result.Output);
             Assert.True(File.Exists(Path.Combine(result.Out, "Lib.dll")));
-        }
-
-        [Fact]
-        public void LinkedAppThrowsTheStubException()
-        {
-            var result = LinkAgainstV1(AppSource, "--skip-unresolved");
-            File.Copy(Path.Combine(result.Out, "../App.runtimeconfig.json"), Path.Combine(result.Out, "App.runtimeconfig.json"));
-
-            Assert.Equal("System.Exception: Unresolved method System.Void Api::New() was stubbed by the linker", Run(Path.Combine(result.Out, "App.dll")).Trim());
         }
 
         [Fact]

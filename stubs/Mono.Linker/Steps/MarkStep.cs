@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 
@@ -20,8 +21,12 @@ namespace Mono.Linker.Steps
             _context = context;
             foreach (var assembly in context.GetAssemblies())
             {
+                var copied = Annotations.GetAction(assembly) == AssemblyAction.Copy;
                 foreach (var type in assembly.MainModule.GetTypes())
                 {
+                    // A copied assembly is written whole, so all it uses is kept.
+                    if (copied)
+                        ResolveFromAssemblyStep.MarkTypeWithMembers(Annotations, type);
                     var members = new IMemberDefinition[] { type }.Concat(type.Methods).Concat(type.Fields).Concat(type.Properties).Concat(type.Events);
                     foreach (var member in members.Where(Annotations.IsMarked))
                     {
@@ -73,7 +78,8 @@ namespace Mono.Linker.Steps
         {
             var member = (IMemberDefinition)item;
             var type = member as TypeDefinition ?? member.DeclaringType;
-            if (Annotations.GetAction(type.Module.Assembly) != AssemblyAction.Link)
+            var action = Annotations.GetAction(type.Module.Assembly);
+            if (action != AssemblyAction.Link && action != AssemblyAction.Copy)
                 return;
 
             Annotations.Processed(item);
@@ -81,6 +87,8 @@ namespace Mono.Linker.Steps
             {
                 MarkType(member.DeclaringType);
                 MarkCustomAttributes(member);
+                if (_context.KeepMembersForDebugger)
+                    MarkDebuggerAttributeMembers(member, type);
                 switch (item)
                 {
                     case TypeDefinition t:
@@ -103,6 +111,34 @@ namespace Mono.Linker.Steps
                         MarkMethodIfNotNull(e.AddMethod);
                         MarkMethodIfNotNull(e.RemoveMethod);
                         break;
+                }
+            }
+        }
+
+        // [DebuggerDisplay] keeps the members its {expressions} name; [DebuggerTypeProxy] keeps the proxy with all its members.
+        private void MarkDebuggerAttributeMembers(IMemberDefinition member, TypeDefinition type)
+        {
+            foreach (var ca in member.CustomAttributes)
+            {
+                if (ca.AttributeType.FullName == "System.Diagnostics.DebuggerTypeProxyAttribute" && ca.ConstructorArguments[0].Value is TypeReference proxyReference)
+                {
+                    var proxy = ResolveTypeDefinition(proxyReference);
+                    MarkType(proxyReference);
+                    MarkMethods(proxy);
+                    foreach (var field in proxy.Fields)
+                        MarkField(field);
+                }
+                else if (ca.AttributeType.FullName == "System.Diagnostics.DebuggerDisplayAttribute")
+                {
+                    var texts = ca.ConstructorArguments.Concat(ca.Properties.Where(p => p.Name == "Name" || p.Name == "Type").Select(p => p.Argument)).Select(a => a.Value as string);
+                    foreach (Match match in Regex.Matches(string.Join(" ", texts), @"\{\s*(\w+)"))
+                    {
+                        var name = match.Groups[1].Value;
+                        foreach (var method in type.Methods.Where(m => m.Name == name || m.Name == "get_" + name))
+                            MarkMethod(method);
+                        foreach (var field in type.Fields.Where(f => f.Name == name))
+                            MarkField(field);
+                    }
                 }
             }
         }

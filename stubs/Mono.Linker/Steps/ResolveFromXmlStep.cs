@@ -1,4 +1,4 @@
-// Stand-in for Mono.Linker's link xml step: marks as roots what a link xml file names.
+// Stand-in for Mono.Linker's link xml steps: marks as roots what a link xml file, or one embedded in a loaded assembly, names.
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -8,11 +8,17 @@ namespace Mono.Linker.Steps
 {
     public class ResolveFromXmlStep : IStep
     {
+        private readonly XDocument _document;
         private readonly string _path;
         private readonly ICollection<string> _disabledFeatures;
 
-        public ResolveFromXmlStep(string path, ICollection<string> disabledFeatures)
+        public ResolveFromXmlStep(string path, ICollection<string> disabledFeatures) : this(null, path, disabledFeatures)
         {
+        }
+
+        public ResolveFromXmlStep(XDocument document, string path, ICollection<string> disabledFeatures)
+        {
+            _document = document;
             _path = path;
             _disabledFeatures = disabledFeatures;
         }
@@ -20,7 +26,7 @@ namespace Mono.Linker.Steps
         public void Process(LinkContext context)
         {
             var annotations = context.Annotations;
-            foreach (var element in Children(XDocument.Load(_path).Root, "assembly"))
+            foreach (var element in Children((_document ?? XDocument.Load(_path)).Root, "assembly"))
             {
                 var assembly = context.Resolve(AssemblyNameReference.Parse((string)element.Attribute("fullname")));
                 var types = assembly.MainModule.GetTypes().ToList();
@@ -68,6 +74,34 @@ namespace Mono.Linker.Steps
         private static string Signature(MethodDefinition method)
         {
             return string.Format("{0} {1}({2})", method.ReturnType.FullName, method.Name, string.Join(",", method.Parameters.Select(p => p.ParameterType.FullName)));
+        }
+    }
+
+    // An embedded resource named after a loaded assembly plus .xml is link xml; it is removed afterwards unless kept.
+    public class ResolveFromEmbeddedXmlStep : IStep
+    {
+        private readonly ICollection<string> _disabledFeatures;
+        private readonly bool _stripResources;
+
+        public ResolveFromEmbeddedXmlStep(ICollection<string> disabledFeatures, bool stripResources)
+        {
+            _disabledFeatures = disabledFeatures;
+            _stripResources = stripResources;
+        }
+
+        public void Process(LinkContext context)
+        {
+            var names = new HashSet<string>(context.GetAssemblies().Select(a => a.Name.Name + ".xml"));
+            foreach (var assembly in context.GetAssemblies())
+            {
+                var resources = assembly.MainModule.Resources;
+                foreach (var resource in resources.OfType<EmbeddedResource>().Where(r => names.Contains(r.Name)).ToList())
+                {
+                    new ResolveFromXmlStep(XDocument.Load(resource.GetResourceStream()), assembly.Name.Name + "/" + resource.Name, _disabledFeatures).Process(context);
+                    if (_stripResources)
+                        resources.Remove(resource);
+                }
+            }
         }
     }
 }
