@@ -122,8 +122,10 @@ namespace Mono.Linker.Steps
             {
                 if (ca.AttributeType.FullName == "System.Diagnostics.DebuggerTypeProxyAttribute" && ca.ConstructorArguments[0].Value is TypeReference proxyReference)
                 {
-                    var proxy = ResolveTypeDefinition(proxyReference);
                     MarkType(proxyReference);
+                    var proxy = ResolveTypeDefinition(proxyReference);
+                    if (proxy == null)
+                        continue;
                     MarkMethods(proxy);
                     foreach (var field in proxy.Fields)
                         MarkField(field);
