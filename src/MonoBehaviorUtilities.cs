@@ -18,7 +18,7 @@ namespace AlreTro
 
         public static bool IsMonoBehaviourOrScriptableObject(UnityLinkContext context, TypeDefinition type)
         {
-            return IsOrDerivesFrom(context, type, MonoBehaviourFullName) || DerivesFrom(context, type, ScriptableObjectFullName);
+            return IsOrDerivesFrom(context, type, MonoBehaviourFullName) || IsOrDerivesFrom(context, type, ScriptableObjectFullName);
         }
 
         static bool IsOrDerivesFrom(UnityLinkContext context, TypeDefinition type, params string[] possibleBaseNames)

@@ -62,6 +62,8 @@ namespace AlreTro.Steps.Modification
 									else
 										newInstruction.Add(OpCodes.Pop);
 								}
+								else
+									newInstruction.AddRange(new[] { OpCodes.Pop, OpCodes.Pop });
 				
 								if (newInstruction.Count() > 0)
 									pendingEdits.Replace(ins, newInstruction.ToArray());
