@@ -22,14 +22,14 @@ namespace AlreTro.Steps.Marking
             if (!method.HasBody)
                 return;
 
-            var convertedType = method.DeclaringType.Module.TypeSystem;
+            var typeSystem = method.DeclaringType.Module.TypeSystem;
 
             foreach (var instruction in method.Body.Instructions)
             {
                 if (instruction.OpCode.OperandType != OperandType.InlineNone)
                     continue;
 
-                var typeUsed = TypeUsedInConvOpcode(convertedType, instruction);
+                var typeUsed = TypeUsedInConvOpcode(typeSystem, instruction);
                 if (typeUsed != null)
                     MarkType(typeUsed);
             }
