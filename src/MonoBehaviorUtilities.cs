@@ -46,11 +46,8 @@ namespace AlreTro
 
         public static TypeDefinition FindMonoBehaviour(UnityLinkContext context)
         {
-            var assemblies = new HashSet<AssemblyDefinition>();
             foreach (var assembly in context.GetAssemblies())
             {
-                assemblies.Add(assembly);
-
                 var monoBehaviour = assembly.MainModule.Types.FirstOrDefault(t => t.FullName == MonoBehaviourFullName);
                 if (monoBehaviour != null)
                     return monoBehaviour;
