@@ -36,8 +36,7 @@ namespace AlreTro.Steps.Modification
                         {
                             if (Inspector.Scan.ReadsFor(ins)?.Count == 0)
                             {
-                                var storeEvaluator = Inspector.StackEvaluator;
-                                var result = storeEvaluator.Evaluate(ins);
+                                var result = Inspector.StackEvaluator.Evaluate(ins);
                                 if (!result.Failed && !result.LoadCouldHaveSideEffects)
                                 {
                                     // If a branch lands inside the producing sequence past its

@@ -61,7 +61,7 @@ namespace AlreTro.Steps.Modification
 						pendingEdits.ReduceRange(
 							evaluated.Value1[0].ForRemove, 
 							comparison, 
-							(boolVal.Value).ToOpCode());
+							boolVal.Value.ToOpCode());
 					}
 				}
 				return pendingEdits.Apply();
